@@ -1327,18 +1327,18 @@ namespace Cyteren
                 {
                     target = t;
                 }
-                if (UiDemo == "tree" && target == null && t.Kind == InteractKind.Resource && t.Item == "Log")
+                if (UiDemo == "tree" && target == null && t.Kind == InteractKind.Node && t.Item == "Log")
                 {
                     target = t;
                 }
-                if (UiDemo == "ore" && target == null && t.Kind == InteractKind.Resource && t.Item == "Ore")
+                if (UiDemo == "ore" && target == null && t.Kind == InteractKind.Node && t.Item == "Ore")
                 {
                     target = t;
                 }
                 // Forest picks the log with the smallest Shell.R, the one nearest the shell's
                 // centre. Tree and ore take the first match, and bench takes the last Woodworker
                 // bench.
-                if (UiDemo == "forest" && t.Kind == InteractKind.Resource && t.Item == "Log"
+                if (UiDemo == "forest" && t.Kind == InteractKind.Node && t.Item == "Log"
                     && (target == null || Shell.R(t.transform.position.x, t.transform.position.z)
                         < Shell.R(target.transform.position.x, target.transform.position.z)))
                 {

@@ -269,9 +269,10 @@ namespace Cyteren
             {
                 case "Gather":
                 {
-                    int g = Gain(m_JobTarget);
-                    if (g != data.GatherYield) err = $"gather {m_JobTarget}: +{g}, expected +{data.GatherYield}";
-                    Expect(data.GatherSeconds, 1, ref err);
+                    // An off-trade gather is one by hand: its own yield, and slower.
+                    int g = Gain(m_JobTarget), exp = m_JobOff ? data.ByHandYield : data.GatherYield;
+                    if (g != exp) err = $"gather {m_JobTarget}: +{g}, expected +{exp}";
+                    Expect(data.GatherSeconds, m_JobOff ? data.ByHandSecondsMultiplier : 1, ref err);
                     break;
                 }
                 case "Refine":

@@ -603,7 +603,7 @@ namespace Cyteren
                 {
                     foreach (var kv in new List<KeyValuePair<string, int>>(m_World.GetPlayer(pid).Pockets.All))
                     {
-                        if (!Data.IsKind(kv.Key, ItemKind.Project)) continue;
+                        if (!Data.IsKind(kv.Key, ItemKind.Part)) continue;
                         int amt = Mathf.Min(kv.Value, m_World.ProjectRemaining(kv.Key));
                         if (amt <= 0) continue;
                         var res = m_World.DeliverToProject(pid, kv.Key, amt, Now);
@@ -939,7 +939,7 @@ namespace Cyteren
                     Completed++;
                     m_JobsDone[p.Id] = m_JobsDone.TryGetValue(p.Id, out var n) ? n + 1 : 1;
                     m_WorkingAt.Remove(id);
-                    if (job.Kind == JobKind.Cat)
+                    if (job.Kind == JobKind.SearchCat)
                     {
                         if (res.Value > 0) { Tell(id, $"You found the cat! +{res.Value} favour"); AnnounceAllRpc(NameOf(id) + " found the lost cat!"); Tel?.Moment($"Day {m_World.Day}: {NameOf(id)} found the lost cat"); }
                         else Tell(id, "Someone found the cat first.");

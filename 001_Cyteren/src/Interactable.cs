@@ -40,7 +40,7 @@ namespace Cyteren
         public bool Hidden { get; set; }
 
         // Anything but a resource with charges never runs out.
-        public bool Unlimited => Kind != InteractKind.Resource || Charges <= 0;
+        public bool Unlimited => Kind != InteractKind.Node || Charges <= 0;
 
         public bool Empty => !Unlimited && Left <= 0;
 

@@ -219,7 +219,7 @@ namespace Cyteren
         /// </summary>
         public static Color ItemColor(string item) => item != null && s_ItemCol.TryGetValue(item, out var c) ? c : new Color(0.7f, 0.7f, 0.7f);
 
-        public static GUIStyle Text(int size, TextAnchor anchor = TextAnchor.MiddleLeft, bool bold = false, Color? col = null)
+        public static GUIStyle Text(int size, TextAnchor anchor = TextAnchor.MiddleLeft, bool bold = false, Color? color = null)
         {
             var f = Font(bold);
             // Each call returns a fresh copy, so callers can change it without touching the skin's
@@ -231,7 +231,7 @@ namespace Cyteren
                 richText = true,
                 wordWrap = false,
                 fontStyle = bold && f == null ? FontStyle.Bold : FontStyle.Normal,
-                normal = { textColor = col ?? Cream },
+                normal = { textColor = color ?? Cream },
                 font = f,
             };
             return s;
@@ -519,7 +519,7 @@ namespace Cyteren
         }
         #region HUD
 
-        public static void Slot(Rect r, string item, int count, bool selected, string keyLabel, string corner = null, string label = null)
+        public static void Slot(Rect r, string item, int count, bool selected, string keyLabel = null, string corner = null, string label = null)
         {
             if (HasArt) Sliced(selected ? "slot_sel" : "slot", r);
             else Sliced(selected ? SlotSelTex : SlotTex, 9, r);
@@ -543,7 +543,7 @@ namespace Cyteren
                     // With no icon, the first two letters of the item stand in for it.
                     GUI.Label(ir, item.Length > 2 ? item.Substring(0, 2) : item, fgl);
                 }
-                Shadowed(new Rect(r.x, r.yMax - 20, r.width, 16), label ?? item, Text(10, TextAnchor.MiddleCenter, col: selected ? Cream : Dim));
+                Shadowed(new Rect(r.x, r.yMax - 20, r.width, 16), label ?? item, Text(10, TextAnchor.MiddleCenter, color: selected ? Cream : Dim));
                 // The count shows only for stacks of more than one.
                 if (count > 1) Shadowed(new Rect(r.x, r.yMax - 37, r.width - 8, 16), count.ToString(), Text(14, TextAnchor.LowerRight, true));
             }
