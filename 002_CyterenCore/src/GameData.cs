@@ -8,7 +8,7 @@ namespace Cyteren.Core
     {
         public string Id { get; set; }
         public RefineDef Refine { get; set; }
-        /// <summary>The tool item for this trade's raw, or null when it has none.</summary>
+        /// <summary>The trade's own tool item, or null when it has none.</summary>
         public string Tool { get; set; }
     }
 
@@ -191,8 +191,11 @@ namespace Cyteren.Core
                 d.TradeOrder.Add(id);
                 d.RefineByInput.Add(r.In, r);
                 d.RefineByOutput.Add(r.Out, r);
-                if (tradeTool != null) d.ToolForRaw.Add(r.In, tradeTool);
             }
+            // "toolForRaw": { "raw": "tool item", ... }
+            var tools = o.Obj("toolForRaw");
+            if (tools != null)
+                foreach (var raw in tools.Keys) d.ToolForRaw.Add(d.Item(raw), d.Item(tools.ReqStr(raw)));
 
             foreach (var entry in o.ReqArr("recipes"))
             {
