@@ -1064,7 +1064,7 @@ namespace Cyteren
         private string CantReach()
             => "Couldn't reach a host at " + m_Address + ":" + m_Port + ".\n"
                + "Is someone hosting? Is the address right?"
-               + (m_Address == "127.0.0.1" ? "\n(127.0.0.1 only works for a second copy of the game on this PC.\nTo play, click Host.)" : "");
+               + (m_Address == "127.0.0.1" ? "\n(127.0.0.1 only works for a second copy of the game on this PC.\nTo play, click Start a town.)" : "");
 
         private void LeaveToMenu(string why)
         {

@@ -218,6 +218,11 @@ namespace Cyteren
             if (Active && Input.GetKeyDown(KeyCode.G) && m_LookSettler != null)
                 GiveHeld(eco, view, m_LookSettler);
 
+            // T puts a Tool to use: for the settler aimed at, or for yourself, on their own raw.
+            var toolFor = m_LookSettler ?? view;
+            if (Active && Input.GetKeyDown(KeyCode.T))
+                eco.GiveToolRpc(toolFor.ClientId, Economy.Data.Trades[toolFor.Trade].Refine.In);
+
             // What can go in the hotbar: tools, then the meal.
             var items = SlotItems(view);
             // An item that was spent or given away leaves the hand empty.

@@ -1,7 +1,8 @@
 // Stand-in for the keyboard, mouse and monitor: a script of input, one command a line, run in
-// order from the first frame: `wait S`, `key K`, `hold K S`, `axis NAME V S`, `click TEXT`,
-// `type TEXT`, `screen FILE` and `quit`. Key names are the engine's KeyCode names (E, Escape,
-// Tab, Alpha1, F1, Return ...).
+// order from the first frame: `wait S`, `key K`, `hold K S`, `axis NAME V S`, `click TEXT`
+// (or `click X Y`, a screen point), `type TEXT`, `screen FILE` and `quit`. Key names are the
+// engine's KeyCode names (E, Escape, Tab, Alpha1, F1, Return ...). An axis name may hold spaces
+// ("Mouse X", quoted or not): the value and the seconds are the last two words.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -17,6 +18,7 @@ namespace Player
         readonly List<(KeyCode key, int until)> m_Held = new List<(KeyCode, int)>();
         readonly List<(string axis, int until)> m_Axes = new List<(string, int)>();
         int m_WaitUntil;
+        int m_MouseUntil = -1;
 
         public InputScript(string path)
         {
@@ -33,6 +35,7 @@ namespace Player
             // What was held runs out first, so a release lands on its own frame.
             m_Held.RemoveAll(h => { if (h.until > frame) return false; Input.SetKey(h.key, false); return true; });
             m_Axes.RemoveAll(a => { if (a.until > frame) return false; Input.SetAxis(a.axis, 0f); return true; });
+            if (m_MouseUntil >= 0 && m_MouseUntil <= frame) { Input.SetMouseButton(0, false); m_MouseUntil = -1; }
             while (frame >= m_WaitUntil && m_Lines.Count > 0)
             {
                 var line = m_Lines.Dequeue().Trim();
@@ -56,12 +59,20 @@ namespace Player
                         m_WaitUntil = until;
                         break;
                     case "axis":
-                        Input.SetAxis(words[0], float.Parse(words[1], CultureInfo.InvariantCulture));
-                        m_Axes.Add((words[0], frame + Frames(words[2])));
-                        m_WaitUntil = frame + Frames(words[2]);
+                        string axis = string.Join(" ", words, 0, words.Length - 2).Trim('"');
+                        Input.SetAxis(axis, float.Parse(words[words.Length - 2], CultureInfo.InvariantCulture));
+                        m_Axes.Add((axis, frame + Frames(words[words.Length - 1])));
+                        m_WaitUntil = frame + Frames(words[words.Length - 1]);
                         break;
                     case "click":
-                        if (!GuiDriver.ClickText(rest)) Debug.LogWarning($"[input] nothing on screen says '{rest}'");
+                        var inv = CultureInfo.InvariantCulture;
+                        if (words.Length == 2 && float.TryParse(words[0], NumberStyles.Float, inv, out float x)
+                            && float.TryParse(words[1], NumberStyles.Float, inv, out float y))
+                            GuiDriver.QueueClick(new Vector2(x, y));
+                        else if (!GuiDriver.ClickText(rest)) Debug.LogWarning($"[input] nothing on screen says '{rest}'");
+                        // The mouse button is down for this frame too, for scripts that poll Input.
+                        Input.SetMouseButton(0, true);
+                        m_MouseUntil = frame + 1;
                         m_WaitUntil = frame + 1;
                         break;
                     case "type":
