@@ -21,16 +21,15 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>(), s_Up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>();
         static readonly Dictionary<string, float> s_Axes = new Dictionary<string, float>();
         static readonly bool[] s_Mouse = new bool[3], s_MouseDown = new bool[3];
-        static Vector2 s_Scroll;
 
         // ---- fed by the stand-in player ----
         public static void SetKey(KeyCode key, bool down)
         {
             if (down && s_Held.Add(key)) s_Down.Add(key);
-            else if (!down && s_Held.Remove(key)) s_Up.Add(key);
+            else if (!down) s_Held.Remove(key);
         }
         public static void SetAxis(string name, float value) => s_Axes[name] = value;
         public static void SetMouseButton(int button, bool down)
@@ -39,26 +38,21 @@ namespace UnityEngine
             s_Mouse[button] = down;
             if (down) s_MouseDown[button] = true;
         }
-        public static void SetMousePosition(Vector3 position) => mousePosition = position;
-        public static void SetScroll(Vector2 delta) => s_Scroll = delta;
 
         // The loop clears the one-frame flags after each frame.
         internal static void EndFrame()
         {
-            s_Down.Clear(); s_Up.Clear();
+            s_Down.Clear();
             Array.Clear(s_MouseDown);
-            s_Scroll = Vector2.zero;
         }
 
         // ---- read by the scripts ----
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
         public static bool GetMouseButton(int button) => s_Mouse[button];
         public static bool GetMouseButtonDown(int button) => s_MouseDown[button];
-        public static Vector3 mousePosition { get; private set; }
 
-        // A set axis, plus the default keys the engine maps to the movement axes and the wheel.
+        // A set axis, plus the default keys the engine maps to the movement axes.
         public static float GetAxisRaw(string name)
         {
             s_Axes.TryGetValue(name, out float v);
@@ -66,7 +60,6 @@ namespace UnityEngine
             {
                 case "Horizontal": v += Keys(KeyCode.D, KeyCode.RightArrow) - Keys(KeyCode.A, KeyCode.LeftArrow); break;
                 case "Vertical": v += Keys(KeyCode.W, KeyCode.UpArrow) - Keys(KeyCode.S, KeyCode.DownArrow); break;
-                case "Mouse ScrollWheel": v += s_Scroll.y * 0.1f; break;
             }
             return name == "Horizontal" || name == "Vertical" ? Mathf.Clamp(v, -1f, 1f) : v;
         }

@@ -19,7 +19,6 @@ namespace UnityEngine
         public static float unscaledTime => (float)s_Time;
         public static float unscaledDeltaTime => FrameDelta;
         public static float timeSinceLevelLoad => (float)s_Time;
-        public static float realtimeSinceStartup => (float)s_Time;
         public static float fixedDeltaTime => 0.02f;
         public static int frameCount { get; internal set; }
     }
@@ -55,9 +54,6 @@ namespace UnityEngine
         static long s_InvokeSeq;
         static bool s_QuitRequested, s_Quitting;
         static int s_FrameIndex;
-
-        /// <summary>True once Application.Quit has been called.</summary>
-        public static bool QuitRequested => s_QuitRequested;
 
         /// <summary>A template ("prefab") object: its components don't run until it is Instantiated.
         /// With a parent, the new object is made under it (children of a template don't run either).</summary>

@@ -116,7 +116,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public bool activeSelf => m_ActiveSelf;
         // Active in the scene: every ancestor active and not under a template.
         public bool activeInHierarchy => !m_Destroyed && ActiveChain && !InTemplate;
         internal bool ActiveChain
@@ -321,8 +320,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
-        public int childCount => m_Children.Count;
-        public Transform GetChild(int index) => m_Children[index];
         public bool IsChildOf(Transform ancestor)
         {
             for (var t = this; t != null; t = t.m_Parent) if (ReferenceEquals(t, ancestor)) return true;

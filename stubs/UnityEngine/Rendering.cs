@@ -95,7 +95,6 @@ namespace UnityEngine
             foreach (var v in m_Vertices) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateNormals() { }
 
         // The unit primitives that GameObject.CreatePrimitive builds.
         internal static Mesh Primitive(PrimitiveType type)
@@ -261,7 +260,6 @@ namespace UnityEngine
 
         // Row 0 is the bottom row, like the engine's.
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = Stored(color); }
-        public Color GetPixel(int x, int y) => m_Pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length < m_Pixels.Length) throw new ArgumentException("SetPixels needs width * height colours.");
