@@ -219,9 +219,11 @@ namespace Cyteren
                 GiveHeld(eco, view, m_LookSettler);
 
             // T puts a Tool to use: for the settler aimed at, or for yourself, on their own raw.
-            var toolFor = m_LookSettler ?? view;
             if (Active && Input.GetKeyDown(KeyCode.T))
-                eco.GiveToolRpc(toolFor.ClientId, Economy.Data.Trades[toolFor.Trade].Refine.In);
+            {
+                var to = m_LookSettler ?? view;
+                eco.GiveToolRpc(to.ClientId, Economy.Data.Trades[to.Trade].Refine.In);
+            }
 
             // What can go in the hotbar: tools, then the meal.
             var items = SlotItems(view);
