@@ -1584,9 +1584,9 @@ namespace Cyteren
             void Str(string k, string v) =>
                 sb.Append("  \"").Append(k).Append("\": \"").Append(v).Append("\",\n");
 
-            Str("role", nm.IsHost ? "host" : "client");
+            Str("role", nm.IsHost ? "host" : nm.IsServer ? "server" : "client");
             Num("clientId", nm.LocalClientId);
-            Num("connected", nm.IsHost || nm.IsConnectedClient ? "true" : "false");
+            Num("connected", nm.IsServer || nm.IsConnectedClient ? "true" : "false");
             Num("players", PlayerMotor.All.Count);
             Num("maxPlayers", m_MaxPlayers);
             // Seconds since this session began, the same base as the other timings in the report.

@@ -29,7 +29,6 @@ public class ClimbTest : IPlayerInput {
     public void Tick(float dt) {
         // r2 is the height above m_Base, not a radius.
         m_T += dt; var p = m_Me.transform.position; float r2 = p.y - m_Base.y;
-        m_MaxY = Mathf.Max(m_MaxY, r2);
         if (m_Phase == 0) {
             // Waits 2 s before teleporting to the foot of the ramp.
             if (m_T < 2f) { Move = Vector3.zero; return; }
@@ -38,6 +37,7 @@ public class ClimbTest : IPlayerInput {
             Debug.Log($"[SB] CLIMB start at {g}");
             return;
         }
+        m_MaxY = Mathf.Max(m_MaxY, r2);
         m_A = AngleOf(p);
         if (m_Phase == 1) {
             // Aims 14 degrees ahead on the mid radius. Near the end it heads inward to radius 2.4.

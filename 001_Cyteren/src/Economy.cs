@@ -553,13 +553,13 @@ namespace Cyteren
             var req = m_World?.GetRequest(requestId);
             string poster = req?.Poster;
             string item = req?.Item;
-            int count = req?.Count ?? 0;
+            int count = req?.Count ?? 0, paid = 0;
             Act(id, board, InteractKind.RequestBoard,
-                pid => m_World.FillRequest(pid, requestId),
+                pid => { var res = m_World.FillRequest(pid, requestId); paid = res.Value; return res; },
                 () =>
                 {
                     if (poster != null) Tell(ClientOf(poster), $"{NameOf(id)} filled your request: {count} {item}.");
-                    return $"You filled {(poster != null ? NameOf(ClientOf(poster)) : "a")}'s request ({count} {item}). +{Data.FavourPerFill} favour.";
+                    return $"You filled {(poster != null ? NameOf(ClientOf(poster)) : "a")}'s request ({count} {item}). +{paid} favour.";
                 });
         }
 

@@ -668,7 +668,7 @@ namespace Cyteren
 
             // Slot 1 is bare hands, which is always a valid choice.
             UiKit.Slot(new Rect(x0, y, size, size), "Tool_" + data.TradeOrder[TradeIndex(v)], 1, m_Held == null, "1",
-                corner: s_ToolNames[TradeIndex(v) % s_ToolNames.Length]);
+                label: s_ToolNames[TradeIndex(v) % s_ToolNames.Length]);
             // Slots 2..6 show items[0..4]; any further items are reached only by the wheel.
             for (var s = 1; s < HotbarSlots; s++)
             {

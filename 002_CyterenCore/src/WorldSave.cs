@@ -142,7 +142,7 @@ namespace Cyteren.Core
             w.RequestsFilled = s.Int("requestsFilled", 0);
             w.OrdersCompleted = s.Int("ordersCompleted", 0);
             var agoDone = s.Num("projectCompletedAgo", -1);
-            w.ProjectCompletedAt = agoDone >= 0 ? now - agoDone : -1;
+            w.ProjectCompletedAt = agoDone >= 0 ? Math.Max(0, now - agoDone) : -1;
             w.nextRequestId = s.Int("nextRequestId", 1);
             w.catFoundToday = s["catFoundToday"] is bool ct && ct;
             w.firstFillBonusUsedToday = s["firstFillBonusUsedToday"] is bool ff && ff;
@@ -205,7 +205,7 @@ namespace Cyteren.Core
                 {
                     ReadInv(data, saved.Obj("delivered"), st.Delivered);
                     var ago = saved.Num("completedAgo", -1);
-                    st.CompletedAt = ago >= 0 ? now - ago : -1;
+                    st.CompletedAt = ago >= 0 ? Math.Max(0, now - ago) : -1;
                     savedStages.Remove(def.Id);
                 }
                 w.stages.Add(st);

@@ -311,6 +311,19 @@ namespace Cyteren.Tests
                 back.AdvanceDay(now + day);
             }
             Assert.Equal(w.SaveJson(100), back.SaveJson(100));
+
+            // A finished dock loads finished, stage by stage, on a clock that has run less time
+            // than has passed since it was finished.
+            var done = Town("Woodworker");
+            for (var i = 0; i < done.Stages.Count; i++)
+                foreach (var need in done.Stages[i].Needs)
+                {
+                    done.DebugGrant("p0", need.Item, need.Count);
+                    done.DeliverToProject("p0", need.Item, need.Count, 20, i);
+                }
+            var loaded = World.Load(done.Data, done.SaveJson(100), 5);
+            Assert.True(loaded.ProjectComplete);
+            Assert.All(loaded.Stages, s => Assert.True(s.Complete));
         }
 
         [Theory]

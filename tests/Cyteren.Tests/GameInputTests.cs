@@ -179,9 +179,10 @@ namespace Cyteren.Tests
             Assert.Equal(4, picker.Split("label \"Pick\"").Length - 1);
             Assert.Equal(4, picker.Split("\"nobody yet\"").Length - 1);
             var hud = run.Read("hud.txt");
-            foreach (var s in new[] { "Tailor #0", "Day 1 · Dawn", "A sleepy first morning", "Landing dock", "\"0/3\"", "Next: Pilings", "Meals: 2 left today" })
+            foreach (var s in new[] { "Tailor #0", "Day 1 · Dawn", "A sleepy first morning", "Landing dock", "\"0/3\"", "Next: Pilings", "Meals: 2 left today", "\"Sickle\"" })
                 Assert.Contains(s, hud);
             Assert.DoesNotContain("Welcome to Cyteren", hud);
+            Assert.DoesNotContain("Tool_", hud);                    // slot 1's name strip is the tool's name
             Assert.Contains("\"Tailor\"", run.Read("town.json"));
         }
 

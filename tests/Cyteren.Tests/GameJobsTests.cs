@@ -131,7 +131,9 @@ namespace Cyteren.Tests
             Assert.Contains("[SB] SERVER up on UDP 7777", g.Output);
             Assert.Contains("[SB] SAVED (empty)", g.Output);
             Assert.Contains("[SB] Nobody here: the town waits", g.Output);
-            Assert.Equal("town.json", Json(g, "r.json").GetProperty("loadedFrom").GetString());
+            var r = Json(g, "r.json");
+            Assert.Equal("town.json", r.GetProperty("loadedFrom").GetString());
+            Assert.Equal(("server", true), (r.GetProperty("role").GetString(), r.GetProperty("connected").GetBoolean()));
             // 20 s on the server, and the town's clock hasn't moved.
             var before = Json(g, "town.json");
             var after = Json(g, "server.json");
