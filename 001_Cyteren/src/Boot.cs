@@ -59,6 +59,7 @@ namespace Cyteren
         private bool m_IsClientRole;
         private bool m_WasConnected;
         private bool m_ClientHooked;
+        private bool m_HostHooked;
         private float m_RttSum;
         private float m_RttMax;
         private int m_RttN;
@@ -955,8 +956,13 @@ namespace Cyteren
             }
             m_Status = "";
             Transport().SetConnectionData("127.0.0.1", port, "0.0.0.0");
-            NetworkManager.Singleton.OnClientDisconnectCallback +=
-                id => Debug.Log($"[SB] Client {id} disconnected: {NetworkManager.Singleton.DisconnectReason}");
+            // Hooked once, not per start, so each disconnect is logged once.
+            if (!m_HostHooked)
+            {
+                m_HostHooked = true;
+                NetworkManager.Singleton.OnClientDisconnectCallback +=
+                    id => Debug.Log($"[SB] Client {id} disconnected: {NetworkManager.Singleton.DisconnectReason}");
+            }
             NetworkManager.Singleton.StartHost();
             if (EconomyPrefab != null)
             {

@@ -160,6 +160,8 @@ namespace Cyteren
                     if (p.Key == keepRaw) keepN = Mathf.Max(keepN, data.RefineByInput[keepRaw].InCount);
                     if (data.CountsTowardCarry(p.Key) && p.Value > keepN) m_Drops.Add((p.Key, p.Value - keepN));
                 }
+                // Everything held is needed, so no trip would make room.
+                if (m_Drops.Count == 0) { Finish("gave up: no room to carry " + rec.Out); return; }
             }
             m_DropAt = wh; m_Deposits++;
             m_Doing = "drop off at the warehouse";

@@ -267,11 +267,13 @@ namespace Cyteren
                 if (scroll > 0.01f) m_Option = (m_Option + n - 1) % n;
                 if (scroll < -0.01f) m_Option = (m_Option + 1) % n;
                 // An Open option never sends a work claim. E opens the panel, and the early return
-                // skips the hold logic below. The panel's own E-to-close check only starts on the
-                // next frame, so this press doesn't shut it again.
+                // skips the hold logic below, so letting go of E stops a running job here. The
+                // panel's own E-to-close check only starts on the next frame, so this press doesn't
+                // shut it again.
                 if (Economy.OptionsFor(m_Look)[m_Option].Kind == OptionKind.Open)
                 {
                     if (Input.GetKeyDown(KeyCode.E)) Open(PanelFor(m_Look), m_Look);
+                    if (!Input.GetKey(KeyCode.E) && view.JobKind != null && m_Requested) { eco.CancelRpc(); m_Requested = false; }
                     m_Holding = true;
                     return;
                 }

@@ -293,9 +293,11 @@ namespace Cyteren
 		public void Teleport(Vector3 pos)
 		{
 			// Body and transform are both set so the move applies at once. Velocity is zeroed so
-			// the speed of a fall does not carry over.
+			// the speed of a fall does not carry over, and the last position too, so the jump
+			// counts as neither walking nor speed.
 			m_Body.position = pos;
 			transform.position = pos;
+			m_LastPos = pos;
 			m_Body.linearVelocity = Vector3.zero;
 		}
 

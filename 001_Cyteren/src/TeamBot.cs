@@ -658,8 +658,9 @@ namespace Cyteren
         {
             var d = Economy.Data;
             int got = d.GatherYield + (v.Tool == raw ? d.ToolGatherBonus : 0);
-            // With no room for a full gather, including the tool bonus, it makes room instead.
-            if (eco.CarryLoad(v) + got > d.CarryLimit) return MakeRoom(eco, v, raw, 0);
+            // With no room for a full gather, including the tool bonus, it makes room instead,
+            // keeping what it holds of this raw.
+            if (eco.CarryLoad(v) + got > d.CarryLimit) return MakeRoom(eco, v, raw, v.Get(raw));
 
             // Nearest non-empty source, with limited sources jittered so bots spread out.
             Interactable src = null;
@@ -691,8 +692,8 @@ namespace Cyteren
             foreach (var pair in v.Pockets)
                 if (d.IsKind(pair.Key, ItemKind.Raw))
                 {
-                    // Keeps back keepCount of the raw about to be refined. Every other raw is
-                    // dropped.
+                    // Keeps back keepCount of the raw about to be refined or gathered. Every
+                    // other raw is dropped.
                     int extra = pair.Key == keepRaw ? pair.Value - keepCount : pair.Value;
                     if (extra > 0) drops.Add((pair.Key, extra));
                 }

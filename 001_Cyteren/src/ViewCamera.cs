@@ -232,7 +232,10 @@ namespace Cyteren
             var held = Interactor.HeldItem;
             if (held != m_ItemShown || m_Item == null)
             {
-                if (m_Item != null) m_Item.gameObject.SetActive(false);
+                // An item's own model is kept for next time; a stand-in cube, made anew each time,
+                // goes with its material copy.
+                if (m_Item != null && m_Item.gameObject == ItemArt.Model(m_ItemShown)) m_Item.gameObject.SetActive(false);
+                else if (m_Item != null) { Destroy(m_Item.GetComponent<Renderer>().material); Destroy(m_Item.gameObject); }
                 m_ItemShown = held;
                 var h = ItemArt.Model(held);
                 m_Item = h != null ? h.transform : StandIn("HeldItem",

@@ -39,6 +39,12 @@ namespace Cyteren.Tests
             Assert.InRange(after, 1, 200);
             Assert.InRange(r.GetProperty("seconds").GetDouble(), after + 3, after + 6);
             Assert.Contains("Finished!", g.Read("dock.txt"));
+
+            // A pocket full of Ore: making room to gather Log drops the Ore and keeps the one Log,
+            // so nothing has to come back out of the warehouse.
+            var team = Json(Run("-host -team -demoPockets Log:1,Ore:19 -autotest 10 -workScale 0.1 -dockScale 0.3 -out r.json"), "r.json").GetProperty("team");
+            Assert.Equal(1, team.GetProperty("dropOffs").GetInt32());
+            Assert.Equal(0, team.GetProperty("withdrawals").GetInt32());
         }
 
         [Fact]
