@@ -266,10 +266,10 @@ namespace Cyteren
                 // wheel up from 0 gives (0 + 3 - 1) % 3 = 2.
                 if (scroll > 0.01f) m_Option = (m_Option + n - 1) % n;
                 if (scroll < -0.01f) m_Option = (m_Option + 1) % n;
-                // An Open option never sends a work claim. E opens the panel, and the early return
-                // skips the hold logic below, so letting go of E stops a running job here. The
-                // panel's own E-to-close check only starts on the next frame, so this press doesn't
-                // shut it again.
+                // An Open option never sends a work claim. E opens the panel, letting go of E stops
+                // a running job, and the early return skips the hold logic below. The panel's own
+                // E-to-close check only starts on the next frame, so this press doesn't shut it
+                // again.
                 if (Economy.OptionsFor(m_Look)[m_Option].Kind == OptionKind.Open)
                 {
                     if (Input.GetKeyDown(KeyCode.E)) Open(PanelFor(m_Look), m_Look);
