@@ -216,9 +216,9 @@ namespace Cyteren.Core
             var byHand = ByHand(p, raw);
             var n = byHand ? Data.ByHandYield : Data.GatherYield;
             // By hand skips the tool bonus but still gets the day's gather bonus.
-            if (byHand) return n + (TodayEvent != null && TodayEvent.Effect == "gather_bonus" && TodayEvent.Item == raw ? TodayEvent.Amount : 0);
+            if (byHand) return n + (TodayEvent != null && TodayEvent.Effect == EventEffects.GatherBonus && TodayEvent.Item == raw ? TodayEvent.Amount : 0);
             if (p.ToolKind == raw) n += Data.ToolGatherBonus;
-            if (TodayEvent != null && TodayEvent.Effect == "gather_bonus" && TodayEvent.Item == raw) n += TodayEvent.Amount;
+            if (TodayEvent != null && TodayEvent.Effect == EventEffects.GatherBonus && TodayEvent.Item == raw) n += TodayEvent.Amount;
             return n;
         }
 

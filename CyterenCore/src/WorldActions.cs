@@ -142,7 +142,7 @@ namespace Cyteren.Core
             if (!err.Ok) return err;
             err = CheckIdle(p);
             if (!err.Ok) return err;
-            if (TodayEvent == null || TodayEvent.Effect != "lost_cat") return Result.Fail("no lost cat today");
+            if (TodayEvent == null || TodayEvent.Effect != EventEffects.LostCat) return Result.Fail("no lost cat today");
             if (catFoundToday) return Result.Fail("the cat was already found");
             // A search reserves no carry and consumes and produces nothing.
             p.Job = new Job
@@ -306,7 +306,7 @@ namespace Cyteren.Core
             var f = Data.FavourPerFill;
             // One bonus per day across all players; the flag is reset when the day's event is
             // drawn.
-            if (TodayEvent != null && TodayEvent.Effect == "first_fill_bonus" && !firstFillBonusUsedToday)
+            if (TodayEvent != null && TodayEvent.Effect == EventEffects.FirstFillBonus && !firstFillBonusUsedToday)
             {
                 f += TodayEvent.Amount;
                 firstFillBonusUsedToday = true;
@@ -364,7 +364,7 @@ namespace Cyteren.Core
             p.Pockets.Remove(Data.MealItem, 1);
             p.MealsEatenToday++;
             var len = Data.MealBuffSeconds;
-            if (TodayEvent != null && TodayEvent.Effect == "meal_buff_mult") len *= TodayEvent.Multiplier;
+            if (TodayEvent != null && TodayEvent.Effect == EventEffects.MealBuffMult) len *= TodayEvent.Multiplier;
             // The buff stacks. Example: 20 s left and a 60 s meal gives 80 s from now; an expired
             // buff restarts from now.
             p.BuffUntil = Math.Max(p.BuffUntil, now) + len;
@@ -486,11 +486,11 @@ namespace Cyteren.Core
             var err = CheckPlayer(playerId, out var p);
             if (!err.Ok) return err;
             var ev = TodayEvent;
-            if (ev == null || ev.Effect != "peddler") return Result.Fail("no peddler today");
+            if (ev == null || ev.Effect != EventEffects.Peddler) return Result.Fail("no peddler today");
             if (p.PeddlerUsedToday) return Result.Fail("already used the peddler today");
             if (give == null || take == null) return Result.Fail("bad swap");
-            var doingGive = 0;
-            var doingTake = 0;
+            var giveTotal = 0;
+            var takeTotal = 0;
             // inHand adds up repeated kinds, so the pockets are checked against each kind's total.
             var inHand = new Inventory();
             foreach (var e in give)
@@ -498,19 +498,19 @@ namespace Cyteren.Core
                 // `e.Item ?? ""` keeps a null item out of the lookup.
                 if (e.Count <= 0 || !Data.CountsTowardCarry(e.Item ?? "")) return Result.Fail("can only give raw or refined");
                 inHand.Add(e.Item, e.Count);
-                doingGive += e.Count;
+                giveTotal += e.Count;
             }
             foreach (var e in take)
             {
                 if (e.Count <= 0 || !Data.IsKind(e.Item, ItemKind.Refined)) return Result.Fail("can only take refined");
-                doingTake += e.Count;
+                takeTotal += e.Count;
             }
             // Both totals must match the event exactly; a partial swap is refused.
-            if (doingGive != ev.Give || doingTake != ev.Take) return Result.Fail($"swap exactly {ev.Give} for {ev.Take}");
+            if (giveTotal != ev.Give || takeTotal != ev.Take) return Result.Fail($"swap exactly {ev.Give} for {ev.Take}");
             foreach (var kv in inHand.All)
                 if (!p.Pockets.Has(kv.Key, kv.Value)) return Result.Fail("not enough to swap");
             // Only the net change in load must fit.
-            if (CarryLoad(p) - doingGive + doingTake > Data.CarryLimit) return Result.Fail("pockets full");
+            if (CarryLoad(p) - giveTotal + takeTotal > Data.CarryLimit) return Result.Fail("pockets full");
             foreach (var kv in inHand.All) p.Pockets.Remove(kv.Key, kv.Value);
             foreach (var e in take) p.Pockets.Add(e.Item, e.Count);
             p.PeddlerUsedToday = true;

@@ -54,10 +54,10 @@ namespace Cyteren.Core
         {
             switch (ev.Effect)
             {
-                case "warehouse_add":
+                case EventEffects.WarehouseAdd:
                     Warehouse.Add(ev.Item, ev.Amount);
                     break;
-                case "buff_all":
+                case EventEffects.BuffAll:
                     foreach (var p in players)
                         p.BuffUntil = Math.Max(p.BuffUntil, now) + ev.Seconds;
                     break;

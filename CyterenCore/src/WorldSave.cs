@@ -44,26 +44,26 @@ namespace Cyteren.Core
             j.Inv("warehouse", Warehouse.All);
             j.Key("players");
             j.BeginArr();
-            foreach (var s in players)
+            foreach (var p in players)
             {
                 // A running job isn't saved; its inputs go back into the pockets.
-                var pockets = s.Pockets.Clone();
-                if (s.Job != null)
-                    foreach (var c in s.Job.Consumed) pockets.Add(c.Item, c.Count);
+                var pockets = p.Pockets.Clone();
+                if (p.Job != null)
+                    foreach (var c in p.Job.Consumed) pockets.Add(c.Item, c.Count);
                 j.Begin();
-                j.Str("id", s.Id);
-                j.Strs("trades", s.Trades);
+                j.Str("id", p.Id);
+                j.Strs("trades", p.Trades);
                 j.Inv("pockets", pockets.All);
-                j.Str("tool", s.ToolKind);
-                j.Num("favour", s.Favour);
+                j.Str("tool", p.ToolKind);
+                j.Num("favour", p.Favour);
                 // Stored as seconds left; an expired buff saves as 0.
-                j.Num("buffLeft", Math.Max(0, s.BuffUntil - now));
-                j.Num("mealsToday", s.MealsEatenToday);
-                j.Bool("peddlerUsed", s.PeddlerUsedToday);
-                j.Bool("away", s.Away);
-                j.Num("offTradeJobs", s.OffTradeJobs);
-                j.Num("requestsPosted", s.RequestsPosted);
-                j.Num("requestsFilled", s.RequestsFilled);
+                j.Num("buffLeft", Math.Max(0, p.BuffUntil - now));
+                j.Num("mealsToday", p.MealsEatenToday);
+                j.Bool("peddlerUsed", p.PeddlerUsedToday);
+                j.Bool("away", p.Away);
+                j.Num("offTradeJobs", p.OffTradeJobs);
+                j.Num("requestsPosted", p.RequestsPosted);
+                j.Num("requestsFilled", p.RequestsFilled);
                 j.End();
             }
             j.EndArr();
