@@ -423,7 +423,7 @@ namespace Cyteren
                 //The first day must not open with a free gift: reroll the seed until it doesn't.
                 ulong seed = (ulong)System.Environment.TickCount;
                 do m_World = new World(data, new[] { setup }, seed++, Now);
-                while (m_World.TodayEvent != null && (m_World.TodayEvent.Effect == "buff_all" || m_World.TodayEvent.Effect == "warehouse_add"));
+                while (m_World.TodayEvent != null && (m_World.TodayEvent.Effect == EventEffects.BuffAll || m_World.TodayEvent.Effect == EventEffects.WarehouseAdd));
                 m_World.ForceEvent("yawn", Now);
                 m_DayStart = Now;
             }

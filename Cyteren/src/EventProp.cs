@@ -1,3 +1,4 @@
+using Cyteren.Core;
 using UnityEngine;
 
 namespace Cyteren
@@ -40,12 +41,12 @@ namespace Cyteren
             }
             if (it.Kind == InteractKind.Peddler)
             {
-                return eco.EventEffect == "peddler";
+                return eco.EventEffect == EventEffects.Peddler;
             }
             // The cat sits out on the morning it ran, at the spot the day names;
             // anything else shows on any running day.
             return it.Kind != InteractKind.Cat
-                || (eco.EventEffect == "lost_cat" && !eco.CatFound
+                || (eco.EventEffect == EventEffects.LostCat && !eco.CatFound
                 && Economy.CatSpotToday(eco.Day) == it.Id);
         }
 

@@ -26,7 +26,7 @@ namespace Cyteren
         /// Sums one per-player count over every settler with a row that day. It is used by the
         /// per-day tally rows.
         /// </summary>
-        int gh(DayRow d, Func<PlayerDay, int> f) { int t = 0; foreach (var pd in d.Players.Values) t += f(pd); return t; }
+        int SumOverPlayers(DayRow d, Func<PlayerDay, int> f) { int t = 0; foreach (var pd in d.Players.Values) t += f(pd); return t; }
         public static string DirOverride;   // when set, the folder to write into
 
         public const float Sample = 0.5f;    // seconds between samples
@@ -291,12 +291,12 @@ namespace Cyteren
             string head = $"{"",-38}";
             foreach (var d in m_Days) head += $"{"D" + d.Day,6}";
             sb.AppendLine(head + "   all");
-            Row("Requests posted", d => gh(d, p => p.Posted));
-            Row("Requests filled", d => gh(d, p => p.Filled));
-            Row("Someone had nothing to do (1+ min)", d => gh(d, p => p.Waits));
-            Row("Another trade's slow work (jobs)", d => gh(d, p => p.OffTrade));
-            Row("Gives between settlers", d => gh(d, p => p.Gave));
-            Row("Meals eaten", d => gh(d, p => p.Meals));
+            Row("Requests posted", d => SumOverPlayers(d, p => p.Posted));
+            Row("Requests filled", d => SumOverPlayers(d, p => p.Filled));
+            Row("Someone had nothing to do (1+ min)", d => SumOverPlayers(d, p => p.Waits));
+            Row("Another trade's slow work (jobs)", d => SumOverPlayers(d, p => p.OffTrade));
+            Row("Gives between settlers", d => SumOverPlayers(d, p => p.Gave));
+            Row("Meals eaten", d => SumOverPlayers(d, p => p.Meals));
             Row("Tools handed out", d => d.Tools);
             Row("Parts delivered to the dock", d => d.Parts);
             Row("Warehouse visits", d => d.Chest);
