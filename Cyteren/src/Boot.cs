@@ -128,12 +128,12 @@ namespace Cyteren
             }
             if (inGame && !BotMode)
             {
-                var demoTrading = Interactor.Instance != null && Interactor.Instance.NeedsTrade(out _);
+                var pickingTrade = Interactor.Instance != null && Interactor.Instance.NeedsTrade(out _);
                 // Uses last frame's panel state, because the Escape that closes a panel may
                 // already have closed it earlier this frame; without this, one press would close
                 // the panel and also open the pause menu.
                 if (Input.GetKeyDown(KeyCode.Escape) && !m_PanelOpenPrev &&
-                    !Interactor.PanelOpen && !demoTrading)
+                    !Interactor.PanelOpen && !pickingTrade)
                 {
                     if (m_PauseSettings)
                     {
@@ -149,7 +149,7 @@ namespace Cyteren
                         }
                     }
                 }
-                // Demo conditions: hold the pause up once --menuDemo's settle time has passed,
+                // Demo conditions: hold the pause up once -menuDemo's settle time has passed,
                 // so a screenshot of the pause menu doesn't come back showing the game.
                 if (m_MenuDemo == "pause" && !m_Paused && Time.time - m_ReadyAt > 3f)
                 {
@@ -269,7 +269,7 @@ namespace Cyteren
         {
             // 2.2 is also the ×1.0 reference shown on the settings page.
             AudioListener.volume = PlayerPrefs.GetFloat("sb.volume", 0.8f);
-            HumanInput.Sensitivity = PlayerPrefs.GetFloat("sb.mouse", 2.2f);
+            HumanInput.Sensitivity = PlayerPrefs.GetFloat("sb.mouse", HumanInput.DefaultSensitivity);
         }
 
         private static void SaveSettings()
@@ -554,7 +554,7 @@ namespace Cyteren
             RowLabel(card, ry, "Mouse speed");
             HumanInput.Sensitivity = UiKit.Slider(new Rect(vx, ry + 16, sw, 14), HumanInput.Sensitivity, 0.5f, 6f);
             // Shown relative to the default mouse speed of 2.2. Example: 3.3 reads as ×1.5.
-            GUI.Label(new Rect(vx + sw + 16, ry, 80, 44), "×" + (HumanInput.Sensitivity / 2.2f).ToString("0.0"),
+            GUI.Label(new Rect(vx + sw + 16, ry, 80, 44), "×" + (HumanInput.Sensitivity / HumanInput.DefaultSensitivity).ToString("0.0"),
                 UiKit.Text(16, TextAnchor.MiddleLeft, true, UiKit.InkDim));
             ry += 56;
             RowLabel(card, ry, "Screen");
@@ -936,7 +936,7 @@ namespace Cyteren
                 var w = (MiniJson.Parse(System.IO.File.ReadAllText(path)) as JsonObject)?.Obj("world");
                 // A file without a "world" object also counts as no save.
                 if (w == null) { return null; }
-                int n = (w.Arr("players") as System.Collections.Generic.List<object>)?.Count ?? 0;
+                int n = w.Arr("players")?.Count ?? 0;
                 // Example result: "Day 3, 1 settler, saved Mon 14:05". A single settler drops the
                 // plural s.
                 return $"Day {w.Int("day", 0)}, {n} settler{(n == 1 ? "" : "s")}, saved {System.IO.File.GetLastWriteTime(path):ddd HH:mm}";
@@ -1015,7 +1015,7 @@ namespace Cyteren
             }
             m_Address = m_Address.Trim();
             Transport().SetConnectionData(m_Address, port);
-            // Marks this as a client session, so the disconnect handler above ignores drops that
+            // Marks this as a client session, so the disconnect handler below ignores drops that
             // happen while hosting or running a server.
             m_IsClientRole = true;
             m_WasConnected = false;
