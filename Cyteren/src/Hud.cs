@@ -71,7 +71,7 @@ namespace Cyteren
 
             if (s_Msg != null && Time.time < s_MsgUntil)
             {
-                GUIStyle st = UiKit.Text(16, TextAnchor.MiddleCenter, true, UiKit.HasArt ? UiKit.Ink : (Color?)UiKit.Cream);
+                GUIStyle st = UiKit.Text(16, TextAnchor.MiddleCenter, true, UiKit.HasArt ? UiKit.Ink : UiKit.Cream);
                 Vector2 size = st.CalcSize(new GUIContent(s_Msg));
                 // Width is the text plus 56 px of padding, capped at 640.
                 float w = Mathf.Min(640f, size.x + 56f);
@@ -110,9 +110,9 @@ namespace Cyteren
             var panel = new Rect(44f, 16f, 236f, 58f);
             UiKit.Panel(panel);
             UiKit.Badge(new Rect(10f, 8f, 74f, 74f), idx, v.Trade);
-            GUIStyle name = UiKit.Text(17, TextAnchor.MiddleLeft, true);
+            GUIStyle nameStyle = UiKit.Text(17, TextAnchor.MiddleLeft, true);
             UiKit.Shadowed(new Rect(panel.x + 48f, panel.y + 6f, 180f, 24f),
-                           string.Format("{0} <size=12><color=#ffffff80>#{1}</color></size>", v.Trade, v.ClientId), name);
+                           string.Format("{0} <size=12><color=#ffffff80>#{1}</color></size>", v.Trade, v.ClientId), nameStyle);
             GUI.DrawTexture(new Rect(panel.x + 48f, panel.y + 30f, 64f, 2f),
                 UiKit.White, ScaleMode.StretchToFill, true, 0f, Color.Lerp(c, Color.white, 0.25f), 0f, 1f);
 

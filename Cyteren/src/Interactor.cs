@@ -174,15 +174,15 @@ namespace Cyteren
             {
                 // A panel closes once you are more than 4.5 units from the thing it belongs to. A
                 // panel opened with no thing, like pockets, never closes this way.
-                var walked = m_PanelAt != null && m_PanelAt.DistanceFrom(me.transform.position) > 4.5f;
+                var walked = m_PanelAt != null && m_PanelAt.DistanceFrom(me.transform.position) > Economy.GiveReach;
                 // The give panel follows the person instead. It closes when they are gone from
                 // PlayerMotor.All or more than 4.5 units away.
                 if (m_Panel == Panel.Give)
                 {
-                    PlayerMotor giver = null;
+                    PlayerMotor receiver = null;
                     foreach (var other in PlayerMotor.All)
-                        if (other.OwnerClientId == m_PanelSettler) giver = other;
-                    walked = giver == null || Vector3.Distance(giver.transform.position, me.transform.position) > 4.5f;
+                        if (other.OwnerClientId == m_PanelSettler) receiver = other;
+                    walked = receiver == null || Vector3.Distance(receiver.transform.position, me.transform.position) > Economy.GiveReach;
                 }
                 if (walked || Input.GetKeyDown(KeyCode.E)
                     || Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Tab)
@@ -323,7 +323,7 @@ namespace Cyteren
                 // RaycastAll returns hits in no set order, so near tracks the closest accepted hit
                 // and anything farther is skipped. People count out to 4.5 units, things only to
                 // 3.5. Whichever is closer wins and clears the other.
-                foreach (var h in Physics.RaycastAll(ray, 4.5f, ~0, QueryTriggerInteraction.Collide))
+                foreach (var h in Physics.RaycastAll(ray, Economy.GiveReach, ~0, QueryTriggerInteraction.Collide))
                 {
                     // Your own body's colliders never count.
                     if (h.transform.root == me.transform || h.distance >= near) continue;
@@ -335,7 +335,7 @@ namespace Cyteren
                         person = eco.Settlers.TryGetValue(mover.OwnerClientId, out var v) ? v : null;
                         continue;
                     }
-                    if (h.distance > 3.5f) continue;
+                    if (h.distance > Interactable.Reach) continue;
                     var it = h.collider.GetComponentInParent<Interactable>();
                     // A trigger counts only when it belongs to something; any
                     // solid collider blocks the view.
@@ -350,7 +350,7 @@ namespace Cyteren
             else if (cam != null && Active)
             {
                 // From the shoulder, look ahead instead: nearest thing we face.
-                var best = 3.5f;
+                var best = Interactable.Reach;
                 foreach (var it in Interactable.All)
                 {
                     if (it.Hidden) continue;
@@ -448,7 +448,7 @@ namespace Cyteren
                 case OptionKind.Search:
                     return "Search here. Is that the lost cat?";
                 case OptionKind.Open:
-                    var what = it.Kind switch
+                    return it.Kind switch
                     {
                         InteractKind.Warehouse => "Press E: open the shared chest",
                         InteractKind.RequestBoard => "Press E: read and post requests",
@@ -457,7 +457,6 @@ namespace Cyteren
                         InteractKind.Peddler => "Press E: trade with the peddler (once today)",
                         _ => "Press E",
                     };
-                    return what;
             }
             return "";
         }
@@ -526,8 +525,7 @@ namespace Cyteren
 
         private static GUIStyle Box(int size = 14)
         {
-            var s = new GUIStyle(GUI.skin.box) { alignment = TextAnchor.UpperLeft, fontSize = size, wordWrap = true };
-            return s;
+            return new GUIStyle(GUI.skin.box) { alignment = TextAnchor.UpperLeft, fontSize = size, wordWrap = true };
         }
 
         private static void Hint(string text)
@@ -602,9 +600,9 @@ namespace Cyteren
                 var tint = Shell.TradeColors[i % Shell.TradeColors.Length];
                 UiKit.Badge(new Rect(r.x + bw / 2 - 64, r.y + 22, 128, 128), i, name);
                 GUI.Label(new Rect(r.x, r.y + 156, bw, 32), name, UiKit.Text(23, TextAnchor.MiddleCenter, bold: true, color: Color.Lerp(tint, Color.black, 0.18f)));
-                var dim = UiKit.Text(14, TextAnchor.UpperCenter, color: UiKit.Ink);
-                dim.wordWrap = true;
-                GUI.Label(new Rect(r.x + 22, r.y + 192, bw - 44, 60), says.TryGetValue(name, out var s) ? s : "", dim);
+                var blurbStyle = UiKit.Text(14, TextAnchor.UpperCenter, color: UiKit.Ink);
+                blurbStyle.wordWrap = true;
+                GUI.Label(new Rect(r.x + 22, r.y + 192, bw - 44, 60), says.TryGetValue(name, out var s) ? s : "", blurbStyle);
                 var have = crowd.TryGetValue(name, out var c) ? $"{c} already" : "nobody yet";
                 GUI.Label(new Rect(r.x, r.y + 250, bw, 20), have, UiKit.Text(13, TextAnchor.MiddleCenter, color: UiKit.InkDim));
 
@@ -642,7 +640,6 @@ namespace Cyteren
         // the give menu.
         private void GiveHeld(Economy eco, SettlerView v, SettlerView them)
         {
-            var data = Economy.Data;
             // Nothing is given to someone away.
             if (them.Away) return;
             if (m_Held == null)
@@ -664,7 +661,7 @@ namespace Cyteren
             // 6 * 62 + 5 * 6 = 402 px wide, 80 px up from the bottom edge.
             var width = HotbarSlots * size + (HotbarSlots - 1) * gap;
             var x0 = Screen.width / 2 - width / 2;
-            var y = Screen.height - 62 - 18;
+            var y = Screen.height - size - 18;
 
             var load = eco.CarryLoad(v);
 
@@ -680,10 +677,10 @@ namespace Cyteren
             }
 
             // Carried load against the limit.
-            var w = new Rect(x0 + width + 10, y + 6, 92, 26);
-            UiKit.Panel(w);
+            var loadRect = new Rect(x0 + width + 10, y + 6, 92, 26);
+            UiKit.Panel(loadRect);
             var heavy = load >= data.CarryLimit;
-            UiKit.Shadowed(w, $"{load}/{data.CarryLimit} carried", UiKit.Text(12, TextAnchor.MiddleCenter, bold: true, color: heavy ? new Color(1f, 0.55f, 0.4f) : UiKit.Cream));
+            UiKit.Shadowed(loadRect, $"{load}/{data.CarryLimit} carried", UiKit.Text(12, TextAnchor.MiddleCenter, bold: true, color: heavy ? new Color(1f, 0.55f, 0.4f) : UiKit.Cream));
             var spare = 0;
             // Counts carried kinds that aren't on the hotbar, shown beside the Tab hint.
             foreach (var i in data.ItemOrder) if (v.Get(i) > 0 && !items.Contains(i)) spare++;
@@ -703,7 +700,7 @@ namespace Cyteren
                 var show = new List<string>();
                 // Shown only with a meal carried, meals left today and no buff running.
                 if (v.Get(data.MealItem) > 0 && left > 0 && eco.Now >= v.BuffUntil) show.Add("F: eat a meal");
-                if (show.Count > 0) UiKit.Shadowed(new Rect(x0, y + 62 + 1, width, 16), string.Join("    ", show), UiKit.Text(11, TextAnchor.MiddleCenter, color: UiKit.Dim));
+                if (show.Count > 0) UiKit.Shadowed(new Rect(x0, y + size + 1, width, 16), string.Join("    ", show), UiKit.Text(11, TextAnchor.MiddleCenter, color: UiKit.Dim));
 
             }
         }
@@ -809,7 +806,7 @@ namespace Cyteren
             {
                 if (other == PlayerMotor.Local) continue;
                 // The same 4.5 reach the give panel uses.
-                if (Vector3.Distance(other.transform.position, PlayerMotor.Local.transform.position) > 4.5f) continue;
+                if (Vector3.Distance(other.transform.position, PlayerMotor.Local.transform.position) > Economy.GiveReach) continue;
                 if (eco.Settlers.TryGetValue(other.OwnerClientId, out var s) && !s.Away) near.Add(s);
             }
             if (near.Count == 0)
@@ -851,9 +848,9 @@ namespace Cyteren
             }
             if (data.IsKind(id, ItemKind.Part))
             {
-                var out_ = data.Recipes.TryGetValue(id, out var rp) ? " Made by the " + rp.Trade + "." : "";
+                var made = data.Recipes.TryGetValue(id, out var rp) ? " Made by the " + rp.Trade + "." : "";
                 var left = eco.DockRemaining(id);
-                return "A part for the dock." + out_ +
+                return "A part for the dock." + made +
                        (left > 0 ? $" The dock still needs {left}: take it to the build site." : " The dock has all it needs of these.") + goesInto;
             }
             foreach (var t in data.Trades.Values)
@@ -868,7 +865,7 @@ namespace Cyteren
         private void PeddlerPanel(Economy eco, SettlerView v)
         {
             var data = Economy.Data;
-            var e = data.Events.Find(x => x.Effect == "peddler");
+            var e = data.Events.Find(x => x.Effect == EventEffects.Peddler);
             // Without a "peddler" event entry, 3 are given and 2 taken.
             var give = e?.Give ?? 3;
             var take = e?.Take ?? 2;
@@ -884,7 +881,7 @@ namespace Cyteren
             var closeMe = Begin("The peddler's cart", 620, 460);
             // Each return after Begin goes through End, which closes the area and scroll view that
             // Begin opened.
-            if (eco.EventEffect != "peddler") { GUILayout.Label("The peddler has moved on."); End(closeMe); return; }
+            if (eco.EventEffect != EventEffects.Peddler) { GUILayout.Label("The peddler has moved on."); End(closeMe); return; }
             if (v.PeddlerUsed) { GUILayout.Label("\"Pleasure doing business! One swap a day, friend.\""); End(closeMe); return; }
             GUILayout.Label($"\"Give me any {give} raw or refined goods, and pick {take} refined goods from my cart.\"");
 
@@ -1031,7 +1028,7 @@ namespace Cyteren
         // --------------------------------------------------------------
         private void WarehousePanel(Economy eco, SettlerView v)
         {
-            var ok = Begin("Warehouse · the shared chest");
+            var close = Begin("Warehouse · the shared chest");
             var id = m_PanelAt.Id;
 
             GUILayout.BeginHorizontal();
@@ -1069,13 +1066,13 @@ namespace Cyteren
             GUILayout.EndVertical();
             GUILayout.EndHorizontal();
 
-            End(ok);
+            End(close);
         }
 
         private void RequestPanel(Economy eco, SettlerView v)
         {
             var data = Economy.Data;
-            var ok = Begin($"Request board · you have {v.Favour} ★ favour");
+            var close = Begin($"Request board · you have {v.Favour} ★ favour");
             var id = m_PanelAt.Id;
 
             GUILayout.Label("Open requests (fill one from your pockets to earn favour):");
@@ -1130,12 +1127,12 @@ namespace Cyteren
             GUI.enabled = true;
             GUILayout.EndHorizontal();
 
-            End(ok);
+            End(close);
         }
 
         private void OrderPanel(Economy eco, SettlerView v)
         {
-            var ok = Begin($"Villager orders · {eco.OrdersCompleted} done so far");
+            var close = Begin($"Villager orders · {eco.OrdersCompleted} done so far");
             GUILayout.Label("Help the villagers: deliver what an order needs, get the reward. New orders come at dawn.");
             if (eco.Orders.Count == 0) GUILayout.Label("   (no orders right now)");
             foreach (var o in eco.Orders)
@@ -1162,12 +1159,12 @@ namespace Cyteren
                 }
                 GUILayout.EndVertical();
             }
-            End(ok);
+            End(close);
         }
 
         private void DockPanel(Economy eco, SettlerView v)
         {
-            var ok = Begin(eco.ProjectComplete ? "The Landing Dock · FINISHED!" : "The Landing Dock");
+            var close = Begin(eco.ProjectComplete ? "The Landing Dock · FINISHED!" : "The Landing Dock");
             var total = 0;
             foreach (var i in Carried(v, true))
                 if (Economy.Data.IsKind(i, ItemKind.Part)) total += Mathf.Min(v.Get(i), eco.DockRemaining(i));
@@ -1185,15 +1182,14 @@ namespace Cyteren
                 GUILayout.Label($"{i + 1}. {st.Name}{(st.Complete ? "  ✓" : "")}\n     {string.Join(" · ", parts)}");
             }
             if (eco.LargeGroup) GUILayout.Label("(big group: the dock is twice the size)");
-            End(ok);
+            End(close);
         }
 
         private void GivePanel(Economy eco, SettlerView v)
         {
-            var data = Economy.Data;
             // Someone with no settler view is named by client id.
             var name = eco.Settlers.TryGetValue(m_PanelSettler, out var s) ? s.Name : "#" + m_PanelSettler;
-            var ok = Begin("Give to " + name, 520, 420);
+            var close = Begin("Give to " + name, 520, 420);
             foreach (var item in Carried(v, true))
             {
                 GUILayout.BeginHorizontal();
@@ -1202,7 +1198,7 @@ namespace Cyteren
                 if (GUILayout.Button("Give all")) eco.GiveRpc(m_PanelSettler, item, v.Get(item));
                 GUILayout.EndHorizontal();
             }
-            End(ok);
+            End(close);
         }
     }
 }
