@@ -27,8 +27,8 @@ public class ClimbTest : IPlayerInput {
         return a;
     }
     public void Tick(float dt) {
-        // r2 is the height above m_Base, not a radius.
-        m_T += dt; var p = m_Me.transform.position; float r2 = p.y - m_Base.y;
+        // height is measured from m_Base.
+        m_T += dt; var p = m_Me.transform.position; float height = p.y - m_Base.y;
         if (m_Phase == 0) {
             // Waits 2 s before teleporting to the foot of the ramp.
             if (m_T < 2f) { Move = Vector3.zero; return; }
@@ -37,7 +37,7 @@ public class ClimbTest : IPlayerInput {
             Debug.Log($"[SB] CLIMB start at {g}");
             return;
         }
-        m_MaxY = Mathf.Max(m_MaxY, r2);
+        m_MaxY = Mathf.Max(m_MaxY, height);
         m_A = AngleOf(p);
         if (m_Phase == 1) {
             // Aims 14 degrees ahead on the mid radius. Near the end it heads inward to radius 2.4.
@@ -48,11 +48,11 @@ public class ClimbTest : IPlayerInput {
             // progress logs STUCK.
             if (m_A > m_LastA + 3f) { m_LastA = m_A; m_StuckT = m_T; }
             // The gallery counts as reached within 0.2 of DeckTop and within 3 of the axis.
-            if (r2 > DeckTop - 0.2f && new Vector2(p.x - m_Base.x, p.z - m_Base.z).magnitude < 3f) {
+            if (height > DeckTop - 0.2f && new Vector2(p.x - m_Base.x, p.z - m_Base.z).magnitude < 3f) {
                 m_Phase = 2; m_StuckT = m_T;
-                Debug.Log($"[SB] CLIMB on the gallery after {m_T:0.0} s, height {r2:0.00}");
+                Debug.Log($"[SB] CLIMB on the gallery after {m_T:0.0} s, height {height:0.00}");
             }
-            else if (m_T - m_StuckT > 8f) { Debug.Log($"[SB] CLIMB STUCK at angle {m_A:0} height {r2:0.00} pos {p}"); m_StuckT = m_T; }
+            else if (m_T - m_StuckT > 8f) { Debug.Log($"[SB] CLIMB STUCK at angle {m_A:0} height {height:0.00} pos {p}"); m_StuckT = m_T; }
         } else {
             // m_StuckT was reset on arrival, so the circle starts at angle 100 and turns 25
             // degrees per second at 80% speed.
@@ -62,7 +62,7 @@ public class ClimbTest : IPlayerInput {
             Move = d.normalized * 0.8f; Yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
         }
         if (m_T >= m_NextLog) { m_NextLog = m_T + 3f;
-            Debug.Log($"[SB] CLIMB t {m_T:0} phase {m_Phase} angle {m_A:0} height {r2:0.00} max {m_MaxY:0.00} r {new Vector2(p.x - m_Base.x, p.z - m_Base.z).magnitude:0.00}"); }
+            Debug.Log($"[SB] CLIMB t {m_T:0} phase {m_Phase} angle {m_A:0} height {height:0.00} max {m_MaxY:0.00} r {new Vector2(p.x - m_Base.x, p.z - m_Base.z).magnitude:0.00}"); }
     }
     float m_MaxY = float.MinValue;
 }

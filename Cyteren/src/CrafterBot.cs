@@ -109,14 +109,14 @@ namespace Cyteren
                 if (v.Get(rec.Out) < 1) { goal = rec.Out; break; }
             if (goal == null) { Finish("made every part"); return; }
             GoalNow = goal;
-            var rec2 = data.Recipes[goal];
+            var recipe = data.Recipes[goal];
             // The first input still missing is refined, or its raw material
             // gathered at the nearest node.
             string raw = null;
-            foreach (var c in rec2.Inputs)
+            foreach (var c in recipe.Inputs)
                 if (v.Get(c.Item) < c.Count) { raw = c.Item; break; }
             // OptionIndex falls back to option 0 when no craft option matches.
-            if (raw == null) { Go(me, Bench(rec2.Trade), OptionIndex(Bench(rec2.Trade), OptionKind.Craft, goal), "craft " + goal); return; }
+            if (raw == null) { Go(me, Bench(recipe.Trade), OptionIndex(Bench(recipe.Trade), OptionKind.Craft, goal), "craft " + goal); return; }
             var refi = data.RefineByOutput[raw];
             int load = eco.CarryLoad(v);
             // An off-trade refine yields the fixed OffTradeRefineOut instead of the recipe count.
@@ -127,12 +127,12 @@ namespace Cyteren
                 // the current load. For example, load 19, input 2, output 4, limit 20 gives 21, so
                 // it makes room first.
                 if (load - refi.InCount + Mathf.Max(refi.InCount, back) > data.CarryLimit)
-                    MakeRoom(eco, v, me, rec2, refi.In);
+                    MakeRoom(eco, v, me, recipe, refi.In);
                 else Go(me, Bench(refi.Trade), 0, "refine " + refi.In + " for " + goal);
             }
             else
             {
-                if (load + data.GatherYield > data.CarryLimit) { MakeRoom(eco, v, me, rec2, refi.In); return; }
+                if (load + data.GatherYield > data.CarryLimit) { MakeRoom(eco, v, me, recipe, refi.In); return; }
                 var node = NearestNode(refi.In, me.transform.position);
                 // No node with stock, so the bot stays in Decide and tries again.
                 if (node == null) { m_Until = Time.time + 1f; return; }
@@ -207,10 +207,10 @@ namespace Cyteren
             if (Vector3.Distance(me.transform.position, target) < 0.8f) return;
             me.Teleport(target);
             // Look at the thing we are about to interact with.
-            if (me.Input is StandStill sb)
+            if (me.Input is StandStill still)
             {
                 var dir = it.transform.position - it.Stand; dir.y = 0f;
-                sb.Yaw = Mathf.Atan2(dir.x, dir.z) * Mathf.Rad2Deg;
+                still.Yaw = Mathf.Atan2(dir.x, dir.z) * Mathf.Rad2Deg;
             }
             m_Teleports++;
         }
@@ -247,13 +247,13 @@ namespace Cyteren
         Interactable NearestNode(string raw, Vector3 from)
         {
             Interactable best = null; float bd = float.MaxValue;
-            foreach (var w in Interactable.All)
+            foreach (var n in Interactable.All)
             {
-                if (w.Kind != InteractKind.Node || w.Item != raw || w.Empty) continue;
+                if (n.Kind != InteractKind.Node || n.Item != raw || n.Empty) continue;
                 // Limited nodes get a random wobble so the choice spreads over them.
-                float d = Vector3.Distance(from, w.Stand)
-                        + (w.Unlimited ? 0f : UnityEngine.Random.value * 30f);
-                if (d < bd) { bd = d; best = w; }
+                float d = Vector3.Distance(from, n.Stand)
+                        + (n.Unlimited ? 0f : UnityEngine.Random.value * 30f);
+                if (d < bd) { bd = d; best = n; }
             }
             return best;
         }

@@ -134,8 +134,8 @@ namespace Cyteren
 			{
 				float a = Rand(0f, 360f);
 				// The square root spreads targets evenly by area rather than bunching them at the
-				// centre. 0.88 matches Shell.WalkR.
-				float r = Mathf.Sqrt(Rand(0f, 1f)) * 0.88f;
+				// centre.
+				float r = Mathf.Sqrt(Rand(0f, 1f)) * Shell.WalkR;
 				m_Target = Shell.At(a, r);
 				m_NextPick = now + Rand(15f, 35f);
 			}

@@ -210,7 +210,7 @@ namespace Cyteren
             // division by 1000.
             return nm == null || nm.IsServer
                 ? 0.1f
-                : nm.NetworkConfig.NetworkTransport.GetCurrentRtt(0) / 1000f;
+                : nm.NetworkConfig.NetworkTransport.GetCurrentRtt(NetworkManager.ServerClientId) / 1000f;
         }
 
         static Interactable Find(InteractKind kind, string item = null)
@@ -416,7 +416,7 @@ namespace Cyteren
             }
 
             // 4b. A lost cat: only the settler with the lowest id goes searching.
-            if (eco.EventEffect == "lost_cat" && !eco.CatFound
+            if (eco.EventEffect == EventEffects.LostCat && !eco.CatFound
                 && v.JobKind == null && LowestPresent(eco) == v.ClientId)
             {
                 var cat = Interactable.Get(Economy.CatSpotToday(eco.Day));
