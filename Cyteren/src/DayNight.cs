@@ -77,8 +77,7 @@ namespace Cyteren
             var eco = Economy.Instance;
             if (eco == null || !eco.IsSpawned || eco.Day <= 0)
                 return MenuTime >= 0f ? MenuTime : 0.3f;
-            float len = Economy.DayLength;
-            return Mathf.Clamp01((float)(eco.Now - eco.DayStartedAt) / len);
+            return Mathf.Clamp01((float)(eco.Now - eco.DayStartedAt) / Economy.DayLength);
         }
 
         /// <summary>

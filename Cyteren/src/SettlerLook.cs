@@ -162,7 +162,7 @@ namespace Cyteren
 
 			// The stride follows speed: at 4.5 m/s Walk plays at 1.5x.
 			if (m_Clip == "Walk") m_Anim["Walk"].speed = Mathf.Clamp(m_Motor.FlatSpeed / 3f, 0.6f, 1.6f);
-			else if (m_Clip == "Run") m_Anim["Run"].speed = Mathf.Clamp(m_Motor.FlatSpeed / 4.5f, 1.0f, 1.7f);
+			else if (m_Clip == "Run") m_Anim["Run"].speed = Mathf.Clamp(m_Motor.FlatSpeed / PlayerMotor.WalkSpeed, 1.0f, 1.7f);
 		}
 
 		private static void Play(Animation anim, string clip, float fade, bool restart)

@@ -224,7 +224,7 @@ namespace Cyteren
             var f = Font(bold);
             // Each call returns a fresh copy, so callers can change it without touching the skin's
             // label.
-            var s = new GUIStyle(GUI.skin.label)
+            return new GUIStyle(GUI.skin.label)
             {
                 fontSize = size,
                 alignment = anchor,
@@ -234,7 +234,6 @@ namespace Cyteren
                 normal = { textColor = color ?? Cream },
                 font = f,
             };
-            return s;
         }
 
         /// <summary>Black is never right in this palette: a soft shadow gives
@@ -245,10 +244,10 @@ namespace Cyteren
         public static void Shadowed(Rect r, string text, GUIStyle s)
         {
             var clip = s.clipping;
-            r = Snap(r, text, s, out var a0);
+            r = Snap(r, text, s, out var anchor);
             // Rounded wider, so the word can't end up clipped by its own mesh.
             // Text style only: the alignment is restored below.
-            if (s.alignment != a0) s.clipping = TextClipping.Overflow;
+            if (s.alignment != anchor) s.clipping = TextClipping.Overflow;
             // The shadow's alpha follows the text's alpha, so faded text gets a faded shadow.
             var c = s.normal.textColor;
             s.normal.textColor = new Color(0.08f, 0.06f, 0.03f, 0.5f * c.a);
@@ -258,7 +257,7 @@ namespace Cyteren
             GUI.Label(r, text, s);
             // Snap and the clipping change both altered the caller's style, so both are put back
             // here.
-            s.alignment = a0;
+            s.alignment = anchor;
             s.clipping = clip;
         }
 
@@ -375,10 +374,10 @@ namespace Cyteren
         /// <summary>A little keycap: Q or D, Tab. Returns the width used.</summary>
         public static float Key(float x, float y, string key, float h = 22)
         {
-            var board = Text(13, TextAnchor.MiddleCenter, true, Ink);
+            var style = Text(13, TextAnchor.MiddleCenter, true, Ink);
             // The width is at least the height, so a single letter gets a square cap. Otherwise
             // the width is the text plus 6 px on each side.
-            float w = Mathf.Max(h, board.CalcSize(new GUIContent(key)).x + 12);
+            float w = Mathf.Max(h, style.CalcSize(new GUIContent(key)).x + 12);
             var r = new Rect(x, y, w, h);
             // The keycap art is drawn 2 px larger on every side than the label rect.
             if (HasArt)
@@ -390,7 +389,7 @@ namespace Cyteren
                 Sliced(KeyTex, 7, r);
             }
             // One pixel up, to sit centred on the cap.
-            GUI.Label(new Rect(r.x, r.y - 1, r.width, r.height), key, board);
+            GUI.Label(new Rect(r.x, r.y - 1, r.width, r.height), key, style);
             return w;
         }
 
@@ -426,7 +425,7 @@ namespace Cyteren
             // A size of 0 means the default for the kind: 14 for small buttons, 20 for the others.
             if (size == 0) size = small ? 14 : 20;
 
-            string tex; Color tint;
+            string tex;
             if (HasArt)
             {
                 switch (kind)
@@ -539,9 +538,9 @@ namespace Cyteren
                 {
                     GUI.DrawTexture(ir, White, ScaleMode.StretchToFill, true, 0, col, 0, 5);
                     GUI.DrawTexture(new Rect(ir.x, ir.y, ir.width, ir.height * .42f), White, ScaleMode.StretchToFill, true, 0, new Color(1, 1, 1, .18f), 0, 5);
-                    var fgl = Text(15, TextAnchor.MiddleCenter, true, Color.Lerp(col, Color.black, .65f));
+                    var initials = Text(15, TextAnchor.MiddleCenter, true, Color.Lerp(col, Color.black, .65f));
                     // With no icon, the first two letters of the item stand in for it.
-                    GUI.Label(ir, item.Length > 2 ? item.Substring(0, 2) : item, fgl);
+                    GUI.Label(ir, item.Length > 2 ? item.Substring(0, 2) : item, initials);
                 }
                 Shadowed(new Rect(r.x, r.yMax - 20, r.width, 16), label ?? item, Text(10, TextAnchor.MiddleCenter, color: selected ? Cream : Dim));
                 // The count shows only for stacks of more than one.

@@ -100,7 +100,7 @@ namespace Cyteren
             if (DemoPitch.HasValue) m_Pitch = DemoPitch.Value;
 
             var look = Quaternion.Euler(m_Pitch, me.ViewYaw, 0);
-            var head = me.transform.position + Vector3.up * 0.65f;
+            var head = me.transform.position + Vector3.up * PlayerMotor.EyeHeight;
             var shoulder = ThirdPerson || !human;
             if (shoulder)
             {
@@ -137,7 +137,7 @@ namespace Cyteren
         const float ItemScale = 0.62f;
 
         /// <summary>
-        /// -99 never matches a job, so the first call always builds a tool.
+        /// -99 never matches a tool, so the first call always builds one.
         /// </summary>
         int m_ToolTrade = -99;
 
@@ -155,16 +155,16 @@ namespace Cyteren
             }
             // The tool follows the body's current job.
             var body = Economy.Instance?.Me;
-            var job = SettlerLook.ToolFor(me.Trade.Value,
+            var tool = SettlerLook.ToolFor(me.Trade.Value,
                 body?.JobKind, body?.JobTarget, body != null && body.JobOffTrade);
             // -1 means bare hands. The trade's own tool is still built so the right hand has a
             // parent, and its meshes are hidden below.
-            var bare = job == -1;
-            if (bare) job = me.Trade.Value;
-            if (m_ToolTrade != job || m_Tool == null)
+            var bare = tool == SettlerLook.NoTool;
+            if (bare) tool = me.Trade.Value;
+            if (m_ToolTrade != tool || m_Tool == null)
             {
                 if (m_Tool != null) m_Tool.gameObject.SetActive(false);
-                m_ToolTrade = job;
+                m_ToolTrade = tool;
                 var built = ItemArt.Tool(m_ToolTrade);
                 m_Tool = built != null ? built.transform
                     : StandIn("HeldTool", new Vector3(0.05f, 0.05f, 0.42f),
@@ -174,7 +174,7 @@ namespace Cyteren
             }
             m_Tool.gameObject.SetActive(true);
             // Walk bob of up to 0.015 scaled by speed over 4.5. At speed 2.25 it peaks at 0.0075.
-            var stride = Mathf.Sin(Time.time * 9f) * 0.015f * Mathf.Clamp01(me.FlatSpeed / 4.5f);
+            var stride = Mathf.Sin(Time.time * 9f) * 0.015f * Mathf.Clamp01(me.FlatSpeed / PlayerMotor.WalkSpeed);
             var rod = m_ToolTrade == 3;
             // A rod is held lower and closer.
             m_Tool.localPosition = rod
@@ -289,7 +289,7 @@ namespace Cyteren
         Vector3 m_RefP;
         Quaternion m_RefQ = Quaternion.identity;
 
-        bool FollowBody(PlayerMotor me, SettlerView job,
+        bool FollowBody(PlayerMotor me, SettlerView body,
             out Vector3 dp, out Quaternion dq)
         {
             dp = Vector3.zero; dq = Quaternion.identity;
@@ -297,12 +297,12 @@ namespace Cyteren
             // No look applied yet: fall back to the swing.
             if (look == null || look.HandSlot == null || look.LookRoot == null)
                 return false;
-            var look_ = look.LookRoot;
+            var root = look.LookRoot;
             var hand = look.HandSlot;
-            var p = look_.InverseTransformPoint(hand.position);
-            var q = Quaternion.Inverse(look_.rotation) * hand.rotation;
+            var p = root.InverseTransformPoint(hand.position);
+            var q = Quaternion.Inverse(root.rotation) * hand.rotation;
             // The first frame after each job change renews the reference.
-            var key = job.JobKind + job.JobTarget + job.JobOffTrade;
+            var key = body.JobKind + body.JobTarget + body.JobOffTrade;
             if (key != m_SwingKey)
             {
                 m_SwingKey = key;
@@ -313,11 +313,11 @@ namespace Cyteren
             m_RefP = Vector3.Lerp(m_RefP, p, g);
             m_RefQ = Quaternion.Slerp(m_RefQ, q, g);
             // The hand's rotation change since the reference, turned into world space.
-            dq = look_.rotation
+            dq = root.rotation
                 * (q * Quaternion.Inverse(m_RefQ))
-                * Quaternion.Inverse(look_.rotation);
+                * Quaternion.Inverse(root.rotation);
             // Only 60% of the hand's drift is passed on, capped at 0.35.
-            dp = Vector3.ClampMagnitude(look_.rotation * (p - m_RefP) * 0.6f, 0.35f);
+            dp = Vector3.ClampMagnitude(root.rotation * (p - m_RefP) * 0.6f, 0.35f);
             return true;
         }
 
